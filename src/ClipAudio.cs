@@ -89,3 +89,16 @@ static class ClipAudio {
         return r;
     }
 }
+class AudioClip {
+    public string Name, File;
+    /// <summary>
+    /// At is in seconds; InBytes, Length and SourceLength are in bytes; the fades are in seconds.
+    /// </summary>
+    public double At, FadeIn, FadeOut;
+    public int InBytes, Length, SourceLength;
+    /// <summary>
+    /// The source file's length: SourceLength once set, else the clip spans its source to the end.
+    /// </summary>
+    public int FullLength { get { return SourceLength > 0 ? SourceLength : InBytes + Length; } }
+    public AudioClip Move(double at) { var r = (AudioClip)MemberwiseClone(); r.At = at; return r; }
+}

@@ -99,3 +99,22 @@ internal class GainDialog : DarkWindow
         apply.Enabled = Math.Abs(effective) > 0.0001;
     }
 }
+
+/// <summary>
+/// Value counts half-decibel steps from −48 to +48, the dialog's ruler of −24 to +24 dB.
+/// </summary>
+internal class GainSlider : TrackBar
+{
+    public event Action Changed;
+
+    public GainSlider()
+    {
+        Minimum = -48; Maximum = 48; TickFrequency = 12; LargeChange = 4; SmallChange = 1;
+    }
+
+    protected override void OnValueChanged(EventArgs e)
+    {
+        base.OnValueChanged(e);
+        if (Changed != null) Changed();
+    }
+}

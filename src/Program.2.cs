@@ -68,7 +68,7 @@ internal class AboutAudioREC : DarkWindow {
 }
 
 static class AudioCodec {
-    private const string CodecHash = "2CE797A0F88D7F067180338FB227F7B1928EA727BD9A4D7A1D022F7C52AF71A3";
+    private const string CodecHash = "73492F07AFABC3A01DF79A2F9C878E8286F55296907B8A2EAABAD85087A0D880";
     public static readonly string[] Extensions = {
         ".wav", ".mp3", ".m4a", ".aac", ".flac", ".ogg", ".opus", ".wma", ".aiff"
     };
@@ -268,16 +268,24 @@ static class AudioCodec {
     }
 
     public static void ExportWithDialog(Form owner, string path, byte[] audio) {
+        WithProgress(owner, "Экспорт", path, delegate(Action<int> progress) { Export(path, audio, progress); });
+    }
+
+    /// <summary>
+    /// Runs the work on a worker thread behind a progress window that can't be closed meanwhile;
+    /// its error is rethrown on the caller's thread.
+    /// </summary>
+    public static void WithProgress(IWin32Window owner, string action, string path, Action<Action<int>> work) {
         Exception error = null;
         using (DarkWindow dialog = new DarkWindow())
         using (BackgroundWorker worker = new BackgroundWorker()) {
-            dialog.Text = "Экспорт аудио — AudioREC";
+            dialog.Text = action + " аудио — AudioREC";
             dialog.Size = new Size(580, 215);
             dialog.MinimumSize = dialog.Size;
             dialog.StartPosition = FormStartPosition.CenterParent;
             Label label = new Label {
                 Dock = DockStyle.Fill, Padding = new Padding(24),
-                Text = "Подготовка экспорта…\n" + Path.GetFileName(path)
+                Text = action + " аудио…\n" + Path.GetFileName(path)
             };
             dialog.Controls.Add(label);
             label.BringToFront();
@@ -290,10 +298,10 @@ static class AudioCodec {
             worker.DoWork += delegate {
                 // The exception is caught on the worker thread and rethrown on the caller's thread
                 // once the dialog has closed.
-                try { Export(path, audio, worker.ReportProgress); } catch (Exception exportError) { error = exportError; }
+                try { work(worker.ReportProgress); } catch (Exception exportError) { error = exportError; }
             };
             worker.ProgressChanged += delegate(object sender, ProgressChangedEventArgs e) {
-                label.Text = "Экспорт: " + e.ProgressPercentage + " %\n" + Path.GetFileName(path);
+                label.Text = action + ": " + e.ProgressPercentage + " %\n" + Path.GetFileName(path);
             };
             worker.RunWorkerCompleted += delegate { done = true; dialog.Close(); };
             // The worker starts on Shown so Close in RunWorkerCompleted cannot run before the
@@ -303,6 +311,37 @@ static class AudioCodec {
         }
         if (error != null) throw error;
     }
+}
+
+static class AudioImport {
+    /// <summary>
+    /// The file's audio as 44.1 kHz 16-bit mono PCM, decoded by the converter.
+    /// </summary>
+    public static byte[] Load(string path, Action<int> progress) {
+        return AudioCodec.Decode(path, progress);
+    }
+
+    public static byte[] ChooseAndLoad(IWin32Window owner, string path) {
+        byte[] audio = null;
+        AudioCodec.WithProgress(owner, "Импорт", path, delegate(Action<int> progress) { audio = Load(path, progress); });
+        return audio;
+    }
+}
+
+/// <summary>
+/// Plays 44.1 kHz 16-bit mono PCM from the moment it is made until it ends or is disposed.
+/// </summary>
+class Playback : IDisposable {
+    private readonly WaveOutEvent output = new WaveOutEvent();
+    public readonly double Duration;
+    public Playback(byte[] pcm) {
+        Duration = pcm.Length / 88200.0;
+        output.Init(new RawSourceWaveStream(new MemoryStream(pcm), new WaveFormat(44100, 16, 1)));
+        output.Play();
+    }
+    public bool Finished { get { return output.PlaybackState == PlaybackState.Stopped; } }
+    public double Seconds { get { return Math.Min(Duration, output.GetPosition() / 88200.0); } }
+    public void Dispose() { output.Dispose(); }
 }
 
 class RecentFolders {
@@ -445,6 +484,36 @@ class TrackState {
     public bool Plain { get {
         return Start == 0 && GainDb == 0 && !Muted && Hall.Wet == 0 && Reverb.Wet == 0;
     } }
+}
+
+class EditorTrack {
+    public Wave Wave;
+    public UndoHistory History;
+    public string Name;
+    public AudioClip[] Clips;
+    public TailLayer Layer;
+    public double Start, GainDb;
+    public bool Muted;
+    public RoomSettings Hall = new RoomSettings { Decay = 2.4 }, Reverb = new RoomSettings { Decay = 1.2 };
+    public Panel Card, Header;
+    public TextBox NameBox;
+    public NumericUpDown StartBox, GainBox;
+    public CheckBox MuteBox;
+    public Label Effects;
+    public Button Remove;
+}
+
+/// <summary>
+/// One step of the session undo: either a non-audio change undone by Action, or an audio edit of
+/// Track whose history top is Entry, with what the edit replaced.
+/// </summary>
+class SessionUndoStep {
+    public EditorTrack Track;
+    public UndoHistory.Entry Entry;
+    public AudioClip[] ClipsBefore;
+    public Action Action;
+    public RoomSettings HallBefore, ReverbBefore;
+    public double? StartBefore;
 }
 
 class RoomProcessor {

@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows.Forms;
+using MyApp;
 
 internal class App : DarkWindow {
     readonly TailSources tailSources = new TailSources();
@@ -625,7 +626,22 @@ internal class App : DarkWindow {
         if (wave.B < wave.Offset || wave.B > wave.Offset + wave.ViewSpan) wave.Offset = wave.ClampViewOffset(wave.B - wave.ViewSpan / 2);
         dirty = true; wave.Invalidate(); UpdateInfo();
     }
-    void RetakeSelection() { Record(); }
+    /// <summary>
+    /// With a selection, the take is made in RetakeDialog and replaces the selection; without one,
+    /// or while recording, this is the record button.
+    /// </summary>
+    void RetakeSelection() {
+        int start, end; SelectionRange(out start, out end);
+        if (recorder != null || end <= start) { Record(); return; }
+        HaltPlayer();
+        using (RetakeDialog dialog = new RetakeDialog(wave.Data, start, end)) {
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            // On a clip track the take rewrites the overlapped clips, as a replacement from a file
+            // does.
+            if (activeTrack.Clips != null) ReplaceClipAudio(dialog.Take, "Дубль", start, end);
+            else ApplyRetake(start, end, dialog.Take);
+        }
+    }
     void ApplyRetake(int start, int end, byte[] take) {
         if (recorder != null) return;
         byte[] result = AudioEdits.ReplaceSection(wave.Data, start, end, take);

@@ -779,9 +779,33 @@ internal class Wave
             ZoomAtPointer(Math.Pow(1.3, e.Delta / 120.0), e.X);
         }
     }
+    /// <summary>
+    /// A double click on the selection's volume line opens the precise GainDialog, capped by
+    /// GainLimit; its audition plays the selection with the chosen gain, and Apply commits through
+    /// GainCommitted like a drag.
+    /// </summary>
     protected override void OnMouseDoubleClick(MouseEventArgs e)
     {
         base.OnMouseDoubleClick(e);
+        if (e.Button != MouseButtons.Left || !GainHit(e.Location) || GainCommitted == null) return;
+        double maximum = GainLimit != null ? GainLimit() : 24;
+        int start = (int)(Math.Max(0, Math.Min(Duration, Math.Min(A, B))) * 44100) * 2;
+        int end = Math.Min(Data.Length, (int)(Math.Max(0, Math.Min(Duration, Math.Max(A, B))) * 44100) * 2);
+        Playback player = null;
+        try {
+            using (GainDialog dialog = new GainDialog(maximum, delegate(double db) {
+                if (player != null) player.Dispose();
+                byte[] part = new byte[Math.Max(0, end - start)];
+                Buffer.BlockCopy(Data, start, part, 0, part.Length);
+                AudioEdits.Amplify(part, 0, part.Length, db);
+                player = new Playback(part);
+            })) {
+                if (dialog.ShowDialog(FindForm()) == DialogResult.OK) {
+                    if (player != null) { player.Dispose(); player = null; }
+                    GainCommitted(dialog.GainDb);
+                }
+            }
+        } finally { if (player != null) player.Dispose(); }
     }
 
     int GainBaseY {
