@@ -110,11 +110,6 @@ internal class GainSlider : TrackBar
     public GainSlider()
     {
         Minimum = -48; Maximum = 48; TickFrequency = 12; LargeChange = 4; SmallChange = 1;
-    }
-
-    protected override void OnValueChanged(EventArgs e)
-    {
-        base.OnValueChanged(e);
-        if (Changed != null) Changed();
+        ValueChanged += (s, e) => { if (Changed != null) Changed(); };
     }
 }
