@@ -105,7 +105,7 @@ public class DialogTests
         Answer(() => { var key = new Message(); Call(app, "ProcessCmdKey", key, Keys.Control | Keys.R); }, dialog => {
             ((CheckBox)Find(dialog, c => c is CheckBox)).Checked = false;
             Click(dialog, "● Записать дубль");
-            Assert.True(Pump(() => Find(dialog, c => c is Label && c.Text.StartsWith("● Запись: 0.5")) != null, 8000));
+            Assert.True(Pump(() => Find(dialog, c => c is Label && c.Text.StartsWith("● Запись: ") && !c.Text.StartsWith("● Запись: 0.")) != null, 8000));
             Click(dialog, "■ Остановить");
             Click(dialog, "▶ Новый дубль со стыками");
             Click(dialog, "Заменить фрагмент");
@@ -143,5 +143,18 @@ public class DialogTests
             Assert.NotNull(Find(dialog, c => c is LinkLabel && c.Text == "recorder-site.example"));
             Click(dialog, "Закрыть");
         });
+    }
+
+    [Fact]
+    public void AltSpaceOpensTheWindowMenuAndTheCrossCloses()
+    {
+        App app = Window(null);
+        app.Show();
+        var key = new Message();
+        Call(app, "ProcessCmdKey", key, Keys.Alt | Keys.Space);
+        Assert.True(Get<ContextMenuStrip>(app, "systemMenu").Visible);
+        Get<ContextMenuStrip>(app, "systemMenu").Close();
+        Click(app, "×");
+        Assert.True(app.IsDisposed);
     }
 }

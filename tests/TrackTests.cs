@@ -118,4 +118,22 @@ public class TrackTests
         Call(app, "Undo");
         Assert.Equal(audio, wave.Data);
     }
+
+    [Fact]
+    public void ZoomAndTheTimelineBarMoveEveryTrackTogether()
+    {
+        App app = Window(Harness.Tone(10, 5000));
+        Call(app, "AddTrack");
+        List<EditorTrack> tracks = Tracks(app);
+        tracks[1].Wave.Data = Harness.Tone(4, 5000);
+        Call(app, "MoveTrack", tracks[1], 2.0);
+        Wave(app).ZoomCentered(4);
+        Assert.All(tracks, t => Assert.Equal(4, t.Wave.Zoom));
+        DarkTrackScroll bar = Get<DarkTrackScroll>(app, "trackScroll");
+        Call(bar, "OnScroll", new ScrollEventArgs(ScrollEventType.EndScroll, bar.Maximum - bar.LargeChange + 1));
+        Assert.Equal(Wave(app).MaxViewOffset, Wave(app).Offset, 6);
+        Assert.All(tracks, t => Assert.Equal(Wave(app).Offset + Wave(app).TimeOrigin, t.Wave.Offset + t.Wave.TimeOrigin, 6));
+        Call(app, "FitSession");
+        Assert.All(tracks, t => Assert.Equal(1, t.Wave.Zoom));
+    }
 }
