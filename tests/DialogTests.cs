@@ -111,7 +111,7 @@ public class DialogTests
             Click(dialog, "Заменить фрагмент");
         });
         Assert.Equal(audio.Take(88200 - 440), wave.Data.Take(88200 - 440));
-        Assert.NotEqual(audio.Length, wave.Data.Length);
+        Assert.NotEqual(audio.Skip(88200 + 440).Take(1000), wave.Data.Skip(88200 + 440).Take(1000));
         Call(app, "Undo");
         Assert.Equal(audio, wave.Data);
         Environment.SetEnvironmentVariable("AUDIOREC_MICROPHONE", null);
@@ -150,11 +150,15 @@ public class DialogTests
     {
         App app = Window(null);
         app.Show();
+        var menu = Get<ContextMenuStrip>(app, "systemMenu");
+        bool opened = false;
+        menu.Opened += delegate { opened = true; };
         var key = new Message();
         Call(app, "ProcessCmdKey", key, Keys.Alt | Keys.Space);
-        Assert.True(Get<ContextMenuStrip>(app, "systemMenu").Visible);
-        Get<ContextMenuStrip>(app, "systemMenu").Close();
-        Click(app, "×");
+        Assert.True(Pump(() => opened, 2000));
+        Assert.Equal("Развернуть", menu.Items[2].Text);
+        menu.Close();
+        ((Button)Find(Get<Panel>(app, "titleBar"), c => c.Text == "×")).PerformClick();
         Assert.True(app.IsDisposed);
     }
 }
