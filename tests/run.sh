@@ -9,14 +9,14 @@ for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; do
 if [ -n "$missing" ]; then
   sudo=""; [ "$(id -u)" = 0 ] || sudo=sudo
   $sudo apt-get update
-  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y --no-install-recommends $missing
+  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y $missing
 fi
 dotnet build tests/AudioREC.Tests.csproj -c Release -nologo -v q
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 log=$(mktemp)
 status=0
 HOME=$(mktemp -d) timeout 1500 xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" tests/bin/Release/net48/AudioREC.Tests.dll -noshadow -parallel none 2>&1 | tee "$log" || status=$?
-summary=$(grep -E "Total: [0-9]+" "$log" | tail -n 1)
+summary=$(grep -E "Total: [0-9]+" "$log" | tail -n 1 || true)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary"); total=${total:-0}
 errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary"); failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")
 skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$summary")
