@@ -792,6 +792,7 @@ internal class Wave
         int start = (int)(Math.Max(0, Math.Min(Duration, Math.Min(A, B))) * 44100) * 2;
         int end = Math.Min(Data.Length, (int)(Math.Max(0, Math.Min(Duration, Math.Max(A, B))) * 44100) * 2);
         Playback player = null;
+        double? chosen = null;
         try {
             using (GainDialog dialog = new GainDialog(maximum, delegate(double db) {
                 if (player != null) player.Dispose();
@@ -800,12 +801,10 @@ internal class Wave
                 AudioEdits.Amplify(part, 0, part.Length, db);
                 player = new Playback(part);
             })) {
-                if (dialog.ShowDialog(FindForm()) == DialogResult.OK) {
-                    if (player != null) { player.Dispose(); player = null; }
-                    GainCommitted(dialog.GainDb);
-                }
+                if (dialog.ShowDialog(FindForm()) == DialogResult.OK) chosen = dialog.GainDb;
             }
         } finally { if (player != null) player.Dispose(); }
+        if (chosen != null) GainCommitted(chosen.Value);
     }
 
     int GainBaseY {

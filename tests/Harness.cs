@@ -46,7 +46,6 @@ static class Harness
     public static T Answer<T>(Func<T> show, Action<Form> act)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 200 };
-        int seen = Application.OpenForms.Count;
         Exception failure = null;
         timer.Tick += delegate {
             Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
