@@ -627,7 +627,7 @@ static class TrackMixer {
         start = Math.Max(0, start);
         if (end <= start) return new byte[0];
         long firstFrame = checked((long)Math.Round(start * 44100));
-        long lastFrame = checked((long)Math.Ceiling(end * 44100));
+        long lastFrame = checked((long)Math.Ceiling(Math.Round(end * 44100, 6)));
         // The output must fit in one byte array.
         if (checked((lastFrame - firstFrame) * 2) > 2147482623L)
             throw new IOException("Сведение слишком длинное для одного файла. Сохраните главу частями.");

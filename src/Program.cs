@@ -761,7 +761,7 @@ internal class App : DarkWindow {
         ResetPlayhead(); ++markerRevision; filename = null; projectFilename = null; dirty = false;
         // A new autosave path keeps this session from overwriting the previous session's file.
         ResetAutoSave();
-        UpdateInfo();
+        Text = "AudioREC 3.7 — запись аудиокниг"; UpdateInfo();
     }
     void Save() {
         if (recorder != null) StopRecording(false);
@@ -1044,7 +1044,7 @@ internal class App : DarkWindow {
             Margin = Padding.Empty, Padding = Padding.Empty
         };
         panel.Controls.Add(trackViewport);
-        trackScroll.BringToFront();
+        trackViewport.BringToFront();
         trackViewport.SizeChanged += delegate { LayoutTracks(); };
         trackViewport.Layout += delegate { LayoutTracks(); };
         EditorTrack first = new EditorTrack { Wave = wave, History = history, Name = "Дорожка 1" };

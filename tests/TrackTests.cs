@@ -36,12 +36,12 @@ public class TrackTests
     [Fact]
     public void AMovedTrackAndItsGainAreHeardInTheMixAndUndone()
     {
-        App app = Window(Harness.Tone(1, 5000));
+        App app = Window(Harness.Tone(4.4, 5000));
         EditorTrack track = Tracks(app)[0];
         Call(app, "MoveTrack", track, 0.5);
         TrackState[] state = (TrackState[])Call(app, "SnapshotTracks");
         byte[] mix = TrackMixer.Render(state, 0, -1);
-        Assert.Equal(88200 + 44100, mix.Length);
+        Assert.Equal(388080 + 44100, mix.Length);
         Assert.True(mix.Take(44100).All(b => b == 0));
         track.GainBox.Value = -6;
         Assert.Equal(-6, track.GainDb);
