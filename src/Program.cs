@@ -1436,8 +1436,9 @@ internal class App : DarkWindow {
         double trackStart = activeTrack.Start;
         AudioClip[] before = activeTrack.Clips;
         // The undo selection is the focused clip's previous position. A newly added clip has no
-        // previous position, so its new time, clamped into the current audio, is used instead.
-        double focusAt = before != null && focusIndex < before.Length
+        // previous position (a split or an added clip changes the count), so its new time, clamped
+        // into the current audio, is used instead.
+        double focusAt = before != null && before.Length == clips.Length
             ? before[focusIndex].At
             : Math.Max(0, Math.Min(wave.Duration, clips[focusIndex].At - trackStart));
         byte[] result = ClipAudio.Render(clips);

@@ -185,7 +185,7 @@ internal class RetakeDialog : DarkWindow
                 // Scans the last 8820 bytes (0.1 s) in 2-byte sample steps; i + 1 < length skips a
                 // trailing half sample.
                 for (int i = Math.Max(0, current.Length - 8820); i + 1 < current.Length; i += 2)
-                    peak = Math.Max(peak, Math.Abs(BitConverter.ToInt16(current, i)));
+                    peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(current, i)));
                 // Peak 16384 reads as about −6 dBFS; above 32000 is close to full scale.
                 status.Text = "● Запись: " + (current.Length / 88200.0).ToString("0.0") + " с   •   Уровень: " +
                     (peak == 0 ? "тишина" : (20 * Math.Log10(peak / 32768.0)).ToString("0") + " дБFS") + (peak > 32000 ? " — слишком громко!" : "");

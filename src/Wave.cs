@@ -269,7 +269,7 @@ internal class Wave
     }
     public void ZoomAtPointer(double factor, int x)
     {
-        ZoomToTime(factor, CursorTime);
+        ZoomToTime(factor, Offset + (double)x / Math.Max(1, Width) * ViewSpan);
     }
     public void ZoomToTime(double factor, double anchor)
     {
@@ -413,7 +413,7 @@ internal class Wave
                     int peak = 0;
                     for (int i = start; i < end; i++)
                         peak = Math.Max(
-                            peak, Math.Abs(BitConverter.ToInt16(
+                            peak, Math.Abs((int)BitConverter.ToInt16(
                                 RecordedTake, i * 2)));
                     float y = (float)(Math.Max(0, Height / 2 - 45) * peak / 32768.0);
                     g.DrawLine(p, x, Height / 2 - y, x, Height / 2 + y);
@@ -1098,7 +1098,7 @@ internal class Wave
             int frame = 0, got;
             while ((got = stream.Read(block, 0, block.Length)) > 0) {
                 for (int i = 0; i + 1 < got; i += 2) {
-                    int sample = Math.Abs(BitConverter.ToInt16(block, i));
+                    int sample = Math.Abs((int)BitConverter.ToInt16(block, i));
                     peaks[(frame + i / 2) / 256]
                         = Math.Max(peaks[(frame + i / 2) / 256], sample);
                 }

@@ -96,20 +96,27 @@ public class DialogTests
     public void CtrlROnASelectionRecordsATakeInTheRetakeDialogAndReplacesIt()
     {
         string microphone = Path.Combine(Folder(), "phrase.pcm");
-        File.WriteAllBytes(microphone, Tone(2, 20000));
+        byte[] phrase = Tone(2, 20000);
+        // A loud take clips: every hundredth sample is the most negative 16-bit value.
+        for (int i = 0; i < phrase.Length; i += 200) { phrase[i] = 0; phrase[i + 1] = 0x80; }
+        File.WriteAllBytes(microphone, phrase);
         Environment.SetEnvironmentVariable("AUDIOREC_MICROPHONE", microphone);
         byte[] audio = Tone(3, 5000);
         App app = Window(audio);
         Wave wave = Wave(app);
         wave.A = 1; wave.B = 2;
-        Answer(() => { var key = new Message(); Call(app, "ProcessCmdKey", key, Keys.Control | Keys.R); }, dialog => {
+        // An error prompt from the level meter is closed, so the wait for the level below fails
+        // instead of hanging.
+        var prompts = new Timer { Interval = 200, Enabled = true };
+        prompts.Tick += delegate { foreach (Form prompt in Application.OpenForms.OfType<DarkPrompt>().ToList()) prompt.Close(); };
+        try { Answer(() => { var key = new Message(); Call(app, "ProcessCmdKey", key, Keys.Control | Keys.R); }, dialog => {
             ((CheckBox)Find(dialog, c => c is CheckBox)).Checked = false;
             Click(dialog, "● Записать дубль");
             Assert.True(Pump(() => Find(dialog, c => c is Label && c.Text.StartsWith("● Запись: ") && !c.Text.StartsWith("● Запись: 0.")) != null, 8000));
             Click(dialog, "■ Остановить");
             Click(dialog, "▶ Новый дубль со стыками");
             Click(dialog, "Заменить фрагмент");
-        });
+        }); } finally { prompts.Dispose(); }
         Assert.Equal(audio.Take(88200 - 440), wave.Data.Take(88200 - 440));
         Assert.NotEqual(audio.Skip(88200 + 440).Take(1000), wave.Data.Skip(88200 + 440).Take(1000));
         Call(app, "Undo");
