@@ -377,11 +377,11 @@ class RecentFolders {
             // Layout is the header line, one Base64 line per mode in modes order, then up to six
             // recent folders. A file with a wrong header or too few lines is ignored whole.
             if (lines.Length < 4 || lines[0] != "AudioREC folders 1") return;
-            for (int i = 0; i < modes.Length; i = checked(i + 1)) {
+            for (int i = 0; i < modes.Length; i++) {
                 string folder = Existing(Decode(lines[i + 1]));
                 if (folder != null) last[modes[i]] = folder;
             }
-            for (int i = 4; i < lines.Length && recent.Count < 6; i = checked(i + 1)) {
+            for (int i = 4; i < lines.Length && recent.Count < 6; i++) {
                 string folder = Existing(Decode(lines[i]));
                 if (folder != null && !recent.Exists(delegate(string p) {
                     return string.Equals(p, folder, StringComparison.OrdinalIgnoreCase);
@@ -556,7 +556,7 @@ class RoomProcessor {
         double spread = hall ? 1.8 : 1;
         double[] delays = { 0.0297, 0.0371, 0.0411, 0.0437 };
         combs = new Comb[delays.Length];
-        for (int i = 0; i < combs.Length; i = checked(i + 1)) {
+        for (int i = 0; i < combs.Length; i++) {
             int delay = checked((int)Math.Round(delays[i] * spread * 44100));
             combs[i] = new Comb {
                 Buffer = new double[delay],
@@ -589,7 +589,7 @@ static class SelectionRoomEffect {
         // The effect fades in and out over up to 220 frames at each edge so the boundaries do not
         // click. A 300-frame selection fades over 150, and a 1-frame selection stays unchanged.
         int fade = Math.Min(220, frames / 2);
-        for (int i = 0; i < frames; i = checked(i + 1)) {
+        for (int i = 0; i < frames; i++) {
             int index = checked(start + i * 2);
             short input = BitConverter.ToInt16(source, index);
             double processed = processor.Run(input);
@@ -639,7 +639,7 @@ static class TrackMixer {
         double[] gains = new double[tracks.Length];
         long[] starts = new long[tracks.Length];
         double tail = 0;
-        for (int i = 0; i < tracks.Length; i = checked(i + 1)) {
+        for (int i = 0; i < tracks.Length; i++) {
             halls[i] = new RoomProcessor(tracks[i].Hall, true);
             reverbs[i] = new RoomProcessor(tracks[i].Reverb, false);
             // Decibels are converted to a linear factor, so -6 dB gives about 0.501.
@@ -651,9 +651,9 @@ static class TrackMixer {
         // the right state at firstFrame. Frames before firstFrame are processed but never written.
         // A 3.7 s tail starts 163170 frames early.
         long state = Math.Max(0, checked(firstFrame - (long)Math.Ceiling(tail * 44100)));
-        for (long frame = state; frame < lastFrame; frame = checked(frame + 1)) {
+        for (long frame = state; frame < lastFrame; frame++) {
             double sum = 0;
-            for (int i = 0; i < tracks.Length; i = checked(i + 1)) {
+            for (int i = 0; i < tracks.Length; i++) {
                 TrackState track = tracks[i];
                 long sourceFrame = checked(frame - starts[i]);
                 if (track.Muted || sourceFrame < 0 ||

@@ -318,7 +318,7 @@ class UndoHistory : IDisposable
     using (FileStream file = File.OpenRead(e.File))
     {
       int at = 0;
-      while (at < e.OldPatchLength) { int r = checked(file.Read(old, e.PatchStart + at, e.OldPatchLength - at)); if (r == 0) throw new EndOfStreamException("Повреждён файл истории отмены."); at = checked(at + r); }
+      while (at < e.OldPatchLength) { int r = file.Read(old, e.PatchStart + at, e.OldPatchLength - at); if (r == 0) throw new EndOfStreamException("Повреждён файл истории отмены."); at += r; }
     }
     int tailCount = e.ExpectedLength - e.PatchStart - e.NewPatchLength;
     checked { Buffer.BlockCopy(current, e.PatchStart + e.NewPatchLength, old, e.PatchStart + e.OldPatchLength, tailCount); }
