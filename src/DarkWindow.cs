@@ -44,13 +44,13 @@ internal class DarkWindow : Form
 		logo = new PictureBox();
 		caption = new Label();
 		systemMenu = new ContextMenuStrip();
-		base.SetStyle(ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, value: true);
-		base.FormBorderStyle = FormBorderStyle.None;
-		base.BackColor = Color.FromArgb(29, 29, 29);
-		base.ForeColor = Color.FromArgb(235, 235, 235);
-		base.Font = new Font("Segoe UI", 10f);
-		base.Padding = new Padding(1);
-		base.StartPosition = FormStartPosition.CenterScreen;
+		SetStyle(ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+		FormBorderStyle = FormBorderStyle.None;
+		BackColor = Color.FromArgb(29, 29, 29);
+		ForeColor = Color.FromArgb(235, 235, 235);
+		Font = new Font("Segoe UI", 10f);
+		Padding = new Padding(1);
+		StartPosition = FormStartPosition.CenterScreen;
 		titleBar.Height = 42;
 		titleBar.Dock = DockStyle.Top;
 		titleBar.BackColor = Color.FromArgb(24, 24, 24);
@@ -71,11 +71,11 @@ internal class DarkWindow : Form
 				}
 			}
 		}
-		using (Stream stream2 = typeof(DarkWindow).Assembly.GetManifestResourceStream("AudioREC.Icon.ico"))
+		using (Stream stream = typeof(DarkWindow).Assembly.GetManifestResourceStream("AudioREC.Icon.ico"))
 		{
-			if (stream2 != null)
+			if (stream != null)
 			{
-				using (Icon icon = new Icon(stream2))
+				using (Icon icon = new Icon(stream))
 				{
 					this.Icon = (Icon)icon.Clone();
 				}
@@ -103,28 +103,24 @@ internal class DarkWindow : Form
 		systemMenu.BackColor = Color.FromArgb(35, 35, 35);
 		systemMenu.ForeColor = this.ForeColor;
 		systemMenu.ShowImageMargin = false;
-		ToolStripItemCollection items = systemMenu.Items;
-		items.Add("Восстановить", null, delegate
+		systemMenu.Items.Add("Восстановить", null, delegate
 		{
 			this.WindowState = FormWindowState.Normal;
 		});
-		ToolStripItemCollection items2 = systemMenu.Items;
-		items2.Add("Свернуть", null, delegate
+		systemMenu.Items.Add("Свернуть", null, delegate
 		{
 			this.WindowState = FormWindowState.Minimized;
 		});
-		ToolStripItemCollection items3 = systemMenu.Items;
-		items3.Add("Развернуть", null, delegate
+		systemMenu.Items.Add("Развернуть", null, delegate
 		{
 			this.WindowState = FormWindowState.Maximized;
 		});
 		systemMenu.Items.Add(new ToolStripSeparator());
-		ToolStripItemCollection items4 = systemMenu.Items;
-		items4.Add("Закрыть    Alt+F4", null, delegate
+		systemMenu.Items.Add("Закрыть    Alt+F4", null, delegate
 		{
 			this.Close();
 		});
-		MouseEventHandler value = delegate(object s, MouseEventArgs e)
+		MouseEventHandler titleMouseDown = delegate(object s, MouseEventArgs e)
 		{
 			if (e.Button == MouseButtons.Right)
 			{
@@ -138,13 +134,13 @@ internal class DarkWindow : Form
 				SendMessage(this.Handle, 161, (IntPtr)2, IntPtr.Zero);
 			}
 		};
-		logo.MouseDown += value;
+		logo.MouseDown += titleMouseDown;
 		logo.DoubleClick += delegate
 		{
 			ToggleMax();
 		};
-		titleBar.MouseDown += value;
-		caption.MouseDown += value;
+		titleBar.MouseDown += titleMouseDown;
+		caption.MouseDown += titleMouseDown;
 		caption.DoubleClick += delegate
 		{
 			ToggleMax();
@@ -234,19 +230,15 @@ internal class DarkWindow : Form
 		{
 			base.WndProc(ref m);
 			MinMax minMax = (MinMax)Marshal.PtrToStructure(m.LParam, typeof(MinMax));
-			checked
-			{
-				Rectangle workingArea = Screen.FromHandle(this.Handle).WorkingArea;
-				Rectangle bounds = Screen.FromHandle(this.Handle).Bounds;
-				// The maximized position is relative to the monitor, not the desktop. For example,
-				// with a 40 px taskbar on top, the working area Y is 40 and the bounds Y is 0, so
-				// the window maximizes at (0, 40).
-				minMax.maxPosition = new Point(workingArea.X - bounds.X, workingArea.Y - bounds.Y);
-				minMax.maxSize = new Point(workingArea.Width, workingArea.Height);
-				Size minimumSize = this.MinimumSize;
-				minMax.minTrack = new Point(minimumSize.Width, this.MinimumSize.Height);
-				Marshal.StructureToPtr(minMax, m.LParam, false);
-			}
+			Rectangle workingArea = Screen.FromHandle(this.Handle).WorkingArea;
+			Rectangle bounds = Screen.FromHandle(this.Handle).Bounds;
+			// The maximized position is relative to the monitor, not the desktop. For example,
+			// with a 40 px taskbar on top, the working area Y is 40 and the bounds Y is 0, so
+			// the window maximizes at (0, 40).
+			minMax.maxPosition = new Point(workingArea.X - bounds.X, workingArea.Y - bounds.Y);
+			minMax.maxSize = new Point(workingArea.Width, workingArea.Height);
+			minMax.minTrack = new Point(this.MinimumSize.Width, this.MinimumSize.Height);
+			Marshal.StructureToPtr(minMax, m.LParam, false);
 		}
 		else
 		{
@@ -256,20 +248,17 @@ internal class DarkWindow : Form
 				// 132 is WM_NCHITTEST. lParam holds screen X and Y as signed 16-bit halves, and
 				// the short casts keep negative coordinates on monitors left of or above the
 				// primary one.
-				Point point = this.PointToClient(new Point(unchecked((int)(short)(long)m.LParam), (int)(short)(unchecked((long)m.LParam) >> 16)));
-				checked
+				Point point = this.PointToClient(new Point((short)(long)m.LParam, (short)((long)m.LParam >> 16)));
+				bool left = point.X < 6;
+				bool right = point.X >= this.Width - 6;
+				bool top = point.Y < 6;
+				bool bottom = point.Y >= this.Height - 6;
+				// Corners win over edges. For example, the point (3, 3) is both top and left,
+				// so it returns 13, the top-left corner. A 0 keeps the base result.
+				int hitTest = (top ? (left ? 13 : (right ? 14 : 12)) : (bottom ? (left ? 16 : (right ? 17 : 15)) : (left ? 10 : (right ? 11 : 0))));
+				if (hitTest != 0)
 				{
-					bool left = point.X < 6;
-					bool right = point.X >= this.Width - 6;
-					bool top = point.Y < 6;
-					bool bottom = point.Y >= this.Height - 6;
-					// Corners win over edges. For example, the point (3, 3) is both top and left,
-					// so it returns 13, the top-left corner. A 0 keeps the base result.
-					int hitTest = (top ? (left ? 13 : (right ? 14 : 12)) : (bottom ? (left ? 16 : (right ? 17 : 15)) : (left ? 10 : (right ? 11 : 0))));
-					if (hitTest != 0)
-					{
-						m.Result = (IntPtr)hitTest;
-					}
+					m.Result = (IntPtr)hitTest;
 				}
 			}
 		}
