@@ -83,9 +83,9 @@ namespace MyApp
                     : (audioOnly ? (extension == ".replace-audio" ? "Выберите новую фразу" : "Вставить аудиофайл") : "Открыть аудио или проект"),
                 Font = new Font("Segoe UI", 19, FontStyle.Bold), Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
             root.Controls.Add(head, 0, 0); root.SetColumnSpan(head, 2);
-            var shortcuts = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(0, 10, 12, 0), BackColor = System.Drawing.Color.FromArgb(25, 25, 25) };
+            var shortcuts = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(0, 10, 12, 0), BackColor = Color.FromArgb(25, 25, 25) };
             root.Controls.Add(shortcuts, 0, 1);
-            shortcuts.Layout += (param0, param1) =>
+            shortcuts.Layout += delegate
             {
                 // Keeps shortcut buttons as wide as the panel, but never under 80 px. Width is set
                 // only when it differs, so the layout event does not trigger more layout passes
@@ -96,7 +96,7 @@ namespace MyApp
             string[] remembered = recent.Items;
             if (remembered.Length > 0)
             {
-                shortcuts.Controls.Add(new Label { Text = "ПОСЛЕДНИЕ ПАПКИ", AutoSize = true, ForeColor = System.Drawing.Color.FromArgb(119, 191, 251), Margin = new Padding(12, 8, 0, 8) });
+                shortcuts.Controls.Add(new Label { Text = "ПОСЛЕДНИЕ ПАПКИ", AutoSize = true, ForeColor = Color.FromArgb(119, 191, 251), Margin = new Padding(12, 8, 0, 8) });
                 foreach (string path in remembered)
                 {
                     // GetFileName of a root such as "C:\" is empty, so the full path is shown
@@ -106,13 +106,13 @@ namespace MyApp
                     // rule that gives every iteration a fresh variable.
                     Button recentButton = Button(leaf + "\n" + Path.GetPathRoot(path), () => LoadFolder(path));
                     recentButton.Width = 156; recentButton.Height = 52; recentButton.AutoEllipsis = true;
-                    recentButton.TextAlign = System.Drawing.ContentAlignment.MiddleLeft; recentButton.Padding = new Padding(8, 0, 3, 0);
-                    recentButton.BackColor = System.Drawing.Color.FromArgb(31, 48, 62); recentButton.FlatAppearance.BorderColor = System.Drawing.Color.FromArgb(52, 78, 99);
+                    recentButton.TextAlign = ContentAlignment.MiddleLeft; recentButton.Padding = new Padding(8, 0, 3, 0);
+                    recentButton.BackColor = Color.FromArgb(31, 48, 62); recentButton.FlatAppearance.BorderColor = Color.FromArgb(52, 78, 99);
                     folderTips.SetToolTip(recentButton, path);
                     shortcuts.Controls.Add(recentButton);
                 }
             }
-            shortcuts.Controls.Add(new Label { Text = "БЫСТРЫЙ ДОСТУП", AutoSize = true, ForeColor = System.Drawing.Color.Gray, Margin = new Padding(12, 8, 0, 14) });
+            shortcuts.Controls.Add(new Label { Text = "БЫСТРЫЙ ДОСТУП", AutoSize = true, ForeColor = Color.Gray, Margin = new Padding(12, 8, 0, 14) });
             Shortcut(shortcuts, "▣   Рабочий стол", DesktopFolder);
             Shortcut(shortcuts, "▤   Документы", Environment.GetFolderPath(Environment.SpecialFolder.Personal));
             Shortcut(shortcuts, "♪   Музыка", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic));
@@ -129,8 +129,7 @@ namespace MyApp
             var pathRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
             pathRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 42));
             pathRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            string upText = "↑";
-            Button up = Button(upText, () => { var p = Directory.GetParent(folder); if (p != null) LoadFolder(p.FullName); });
+            Button up = Button("↑", () => { var p = Directory.GetParent(folder); if (p != null) LoadFolder(p.FullName); });
             up.Dock = DockStyle.Fill; pathRow.Controls.Add(up, 0, 0);
             Style(pathBox); pathBox.Dock = DockStyle.Fill; pathBox.Margin = new Padding(8, 6, 0, 0);
             pathRow.Controls.Add(pathBox, 1, 0); right.Controls.Add(pathRow, 0, 0);
@@ -138,14 +137,14 @@ namespace MyApp
             var locationRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
             locationRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             locationRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 148));
-            location.Dock = DockStyle.Fill; location.TextAlign = System.Drawing.ContentAlignment.MiddleLeft; location.ForeColor = System.Drawing.Color.Silver;
+            location.Dock = DockStyle.Fill; location.TextAlign = ContentAlignment.MiddleLeft; location.ForeColor = Color.Silver;
             locationRow.Controls.Add(location, 0, 0);
             Button newFolderButton = Button("+ Новая папка", NewFolder);
             newFolderButton.Dock = DockStyle.Fill; newFolderButton.Margin = Padding.Empty;
             locationRow.Controls.Add(newFolderButton, 1, 0); right.Controls.Add(locationRow, 0, 1);
 
-            list.Dock = DockStyle.Fill; list.BorderStyle = BorderStyle.None; list.BackColor = System.Drawing.Color.FromArgb(34, 34, 34);
-            list.ForeColor = System.Drawing.Color.Gainsboro; list.IntegralHeight = false;
+            list.Dock = DockStyle.Fill; list.BorderStyle = BorderStyle.None; list.BackColor = Color.FromArgb(34, 34, 34);
+            list.ForeColor = Color.Gainsboro; list.IntegralHeight = false;
             // 54 px fits DrawEntry's layout. The name sits at y+6 and is 24 px high; the detail
             // sits at y+29 and is 20 px high, so it ends at y+49.
             list.DrawMode = DrawMode.OwnerDrawFixed; list.ItemHeight = 54; list.DrawItem += DrawEntry;
@@ -159,17 +158,16 @@ namespace MyApp
             bottom.RowStyles.Add(new RowStyle(SizeType.Absolute, 40));
             bottom.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
             root.Controls.Add(bottom, 0, 2); root.SetColumnSpan(bottom, 2);
-            bottom.Controls.Add(new Label { Text = "Имя файла", AutoSize = true, ForeColor = System.Drawing.Color.Silver }, 0, 0);
+            bottom.Controls.Add(new Label { Text = "Имя файла", AutoSize = true, ForeColor = Color.Silver }, 0, 0);
             Style(nameBox); nameBox.Dock = DockStyle.Fill; nameBox.Margin = new Padding(0, 7, 16, 0); bottom.Controls.Add(nameBox, 0, 1);
-            string cancelText = "Отмена";
-            Button cancel = Button(cancelText, () => DialogResult = DialogResult.Cancel);
+            Button cancel = Button("Отмена", () => DialogResult = DialogResult.Cancel);
             cancel.Dock = DockStyle.Fill; bottom.Controls.Add(cancel, 1, 1); CancelButton = cancel;
             string saveText = save ? "Сохранить" : (audioOnly ? (extension == ".replace-audio" ? "Заменить" : "Вставить") : "Открыть");
-            Button accept = Button(saveText, AcceptFile); accept.BackColor = System.Drawing.Color.FromArgb(180, 48, 73); accept.FlatAppearance.BorderSize = 0;
+            Button accept = Button(saveText, AcceptFile); accept.BackColor = Color.FromArgb(180, 48, 73); accept.FlatAppearance.BorderSize = 0;
             accept.Dock = DockStyle.Fill; bottom.Controls.Add(accept, 2, 1); AcceptButton = accept;
-            count.Dock = DockStyle.Fill; count.ForeColor = System.Drawing.Color.Gray; count.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            count.Dock = DockStyle.Fill; count.ForeColor = Color.Gray; count.TextAlign = ContentAlignment.MiddleLeft;
             bottom.Controls.Add(count, 0, 2); bottom.SetColumnSpan(count, 3);
-            list.DoubleClick += (param0, param1) =>
+            list.DoubleClick += delegate
             {
                 Entry e = list.SelectedItem as Entry;
                 if (e == null) return;
@@ -177,7 +175,7 @@ namespace MyApp
                 nameBox.Text = Path.GetFileName(e.Path);
                 AcceptFile();
             };
-            list.SelectedIndexChanged += (param0, param1) =>
+            list.SelectedIndexChanged += delegate
             {
                 // Selecting a folder leaves the name box alone, so a name the user typed survives
                 // browsing.
@@ -190,7 +188,7 @@ namespace MyApp
             if (save && extension != ".arec")
             {
                 formats = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat,
-                    BackColor = System.Drawing.Color.FromArgb(43, 43, 43), ForeColor = System.Drawing.Color.White,
+                    BackColor = Color.FromArgb(43, 43, 43), ForeColor = Color.White,
                     Font = new Font("Segoe UI", 9f), Margin = Padding.Empty, DropDownWidth = 320 };
                 formats.Items.AddRange(AudioCodec.Names);
                 // AudioCodec.Names and AudioCodec.Extensions are used as parallel arrays here. An
@@ -198,7 +196,7 @@ namespace MyApp
                 // selection.
                 formats.SelectedIndex = Array.IndexOf(AudioCodec.Extensions, extension);
                 bottom.Controls.Add(formats, 1, 0); bottom.SetColumnSpan(formats, 2);
-                formats.SelectedIndexChanged += (param0, param1) =>
+                formats.SelectedIndexChanged += delegate
                 {
                     // saveExtension must change before LoadFolder, because the listing filters on
                     // it.
@@ -213,7 +211,7 @@ namespace MyApp
             string first = recent.Initial(folderMode, name, save ? DesktopFolder : Environment.GetFolderPath(Environment.SpecialFolder.Personal));
             LoadFolder(first);
             // The last folder is remembered however the dialog closes, Cancel included.
-            FormClosed += (param0, param1) => recent.Remember(folderMode, folder);
+            FormClosed += delegate { recent.Remember(folderMode, folder); };
         }
 
         protected override void Dispose(bool disposing)
@@ -245,14 +243,14 @@ namespace MyApp
         {
             // Each shortcut button captures its own path argument.
             Button b = Button(text, delegate() { LoadFolder(path); }); b.Width = 156; b.Height = 39;
-            b.AutoSize = false; b.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
-            b.FlatAppearance.BorderSize = 0; b.BackColor = System.Drawing.Color.FromArgb(25, 25, 25);
-            b.FlatAppearance.MouseOverBackColor = System.Drawing.Color.FromArgb(48, 48, 48);
+            b.AutoSize = false; b.TextAlign = ContentAlignment.MiddleLeft;
+            b.FlatAppearance.BorderSize = 0; b.BackColor = Color.FromArgb(25, 25, 25);
+            b.FlatAppearance.MouseOverBackColor = Color.FromArgb(48, 48, 48);
             panel.Controls.Add(b);
         }
         private void Style(TextBox b)
         {
-            b.BackColor = System.Drawing.Color.FromArgb(43, 43, 43); b.ForeColor = System.Drawing.Color.White;
+            b.BackColor = Color.FromArgb(43, 43, 43); b.ForeColor = Color.White;
             b.BorderStyle = BorderStyle.FixedSingle; b.Font = new Font("Segoe UI", 11);
         }
         /// <summary>
@@ -261,9 +259,9 @@ namespace MyApp
         private Button Button(string text, Action action)
         {
             Button b = new DarkButton { Text = text, Height = 34, FlatStyle = FlatStyle.Flat,
-                BackColor = System.Drawing.Color.FromArgb(45, 45, 45), ForeColor = System.Drawing.Color.White, Cursor = Cursors.Hand };
-            b.FlatAppearance.BorderColor = System.Drawing.Color.FromArgb(65, 65, 65);
-            b.Click += delegate(object param0, EventArgs param1) { action(); };
+                BackColor = Color.FromArgb(45, 45, 45), ForeColor = Color.White, Cursor = Cursors.Hand };
+            b.FlatAppearance.BorderColor = Color.FromArgb(65, 65, 65);
+            b.Click += delegate { action(); };
             return b;
         }
         private class Entry { public string Path, Detail; public bool Directory; public override string ToString() { return Path; } }
@@ -274,14 +272,14 @@ namespace MyApp
             bool selected = (e.State & DrawItemState.Selected) != 0;
             // Owner drawing paints nothing by default, so the full background, including the
             // selection colour, is filled here.
-            using (var back = new SolidBrush(selected ? System.Drawing.Color.FromArgb(65, 49, 58) : list.BackColor)) e.Graphics.FillRectangle(back, e.Bounds);
+            using (var back = new SolidBrush(selected ? Color.FromArgb(65, 49, 58) : list.BackColor)) e.Graphics.FillRectangle(back, e.Bounds);
             Rectangle bounds = e.Bounds;
-            using (var accent = new SolidBrush(entry.Directory ? System.Drawing.Color.FromArgb(222, 184, 105) : System.Drawing.Color.FromArgb(124, 192, 207)))
+            using (var accent = new SolidBrush(entry.Directory ? Color.FromArgb(222, 184, 105) : Color.FromArgb(124, 192, 207)))
                 e.Graphics.FillRectangle(accent, bounds.X + 12, bounds.Y + 16, 5, 22);
             TextRenderer.DrawText(e.Graphics, Path.GetFileName(entry.Path), Font, new Rectangle(bounds.X + 30, bounds.Y + 6, bounds.Width - 42, 24),
-                System.Drawing.Color.Gainsboro, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
+                Color.Gainsboro, TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
             TextRenderer.DrawText(e.Graphics, entry.Detail, Font, new Rectangle(bounds.X + 30, bounds.Y + 29, bounds.Width - 42, 20),
-                System.Drawing.Color.FromArgb(145, 145, 145), TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
+                Color.FromArgb(145, 145, 145), TextFormatFlags.EndEllipsis | TextFormatFlags.SingleLine);
         }
         private void LoadFolder(string path)
         {
