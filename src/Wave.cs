@@ -273,9 +273,8 @@ internal class Wave
     }
     public void ZoomToTime(double factor, double anchor)
     {
-        // Used as a fraction of the span, not per pixel: the anchor ends up half a view from the
-        // left edge, centred, before clamping.
-        const double fixedSecondsPerPixel = 0.5;
+        // The anchor ends up half a view from the left edge, centred, before clamping.
+        const double anchorFraction = 0.5;
         const double minimumViewSeconds = 0.1;
         
         if (double.IsNaN(factor) || double.IsInfinity(factor) || factor <= 0)
@@ -296,7 +295,7 @@ internal class Wave
             Math.Min(maximumZoom, Zoom * factor));
         double span = ViewSpan;
         Offset = Zoom == 1 ? -TimeOrigin
-            : ClampViewOffset(anchor - fixedSecondsPerPixel * span);
+            : ClampViewOffset(anchor - anchorFraction * span);
         Invalidate();
         if (Changed != null) Changed();
     }
@@ -949,7 +948,7 @@ internal class Wave
         }
         // A middle tap is released within 500 ms, inside the control, without passing half the
         // drag size. MiddleTap fires only after all state is reset.
-        bool emptyMark = e.Button == MouseButtons.Middle && pan
+        bool middleTap = e.Button == MouseButtons.Middle && pan
             && !panMoved && middlePress.ElapsedMilliseconds <= 500
             && Math.Abs(e.X - panX)
                 <= SystemInformation.DragSize.Width / 2
@@ -962,7 +961,7 @@ internal class Wave
         Cursor = Cursors.IBeam;
         Capture = false;
         base.OnMouseUp(e);
-        if (emptyMark && MiddleTap != null) {
+        if (middleTap && MiddleTap != null) {
             MiddleTap();
         }
     }
@@ -1344,15 +1343,15 @@ internal class Wave
             if (clip.FadeIn > 0) {
                 // The ramp runs from a bottom corner to the fade boundary at the title row. This
                 // value is that boundary's x, clamped to the body.
-                float y = (float)Math.Max(body.Left, Math.Min(body.Right,
+                float x = (float)Math.Max(body.Left, Math.Min(body.Right,
                     (clip.At + clip.FadeIn - Offset) / ViewSpan * Width));
-                g.DrawLine(pen, body.Left, body.Bottom, y, body.Top + 18);
+                g.DrawLine(pen, body.Left, body.Bottom, x, body.Top + 18);
             }
             if (clip.FadeOut > 0) {
-                float y = (float)Math.Max(body.Left, Math.Min(body.Right,
+                float x = (float)Math.Max(body.Left, Math.Min(body.Right,
                     (clip.At + clip.Length / 88200.0 - clip.FadeOut - Offset)
                         / ViewSpan * Width));
-                g.DrawLine(pen, y, body.Top + 18, body.Right, body.Bottom);
+                g.DrawLine(pen, x, body.Top + 18, body.Right, body.Bottom);
             }
         }
         if (shapeIndex == index) {
