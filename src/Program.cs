@@ -26,7 +26,7 @@ internal class App : DarkWindow {
     Recorder recorder;
     Playback player;
     Label info = new Label();
-    Timer playTimer = new Timer(), timer = new Timer();
+    Timer playTimer = new Timer(), recordTimer = new Timer();
     UndoHistory history = new UndoHistory();
     double playbackStart;
     byte[] audioClipboard, beforeRecord;
@@ -42,7 +42,7 @@ internal class App : DarkWindow {
     WeakReference lastAutoSource;
     Label autoStatus = new Label();
     int lastAutoTake = -1;
-    long markerRevision, lastAutoMarkerRevision = -1;
+    long editRevision, lastAutoEditRevision = -1;
     List<EditorTrack> tracks = new List<EditorTrack>();
     readonly Stack<SessionUndoStep> sessionUndo = new Stack<SessionUndoStep>();
     readonly List<EditorTrack> detachedTracks = new List<EditorTrack>();
@@ -91,7 +91,7 @@ internal class App : DarkWindow {
         FlowLayoutPanel effects = ToolbarGroup("ДОРОЖКИ И ЭФФЕКТЫ", Color.FromArgb(179, 156, 228));
         Add(files, "Новая", New, ButtonTone.Neutral); Add(files, "Открыть…", Open, ButtonTone.File);
         Add(files, "Сохранить проект", SaveProject, ButtonTone.File); Add(files, "Проект как…", SaveProjectAs, ButtonTone.File);
-        Add(files, "Экспорт аудио…", Save, ButtonTone.File); undo = Add(edit, "Отменить (Ctrl+Z)", Undo, ButtonTone.Edit);
+        Add(files, "Экспорт аудио…", ExportAudio, ButtonTone.File); undo = Add(edit, "Отменить (Ctrl+Z)", Undo, ButtonTone.Edit);
         Add(monitor, "−", delegate { wave.ZoomCentered(1 / 1.3); });
         Add(monitor, "+", delegate { wave.ZoomCentered(1.3); });
         Add(monitor, "Весь трек", FitSession);
@@ -141,8 +141,8 @@ internal class App : DarkWindow {
         bottom.SizeChanged += delegate { ArrangeTransport(); };
         InitializeTracks(viewport);
         playTimer.Interval = 30; playTimer.Tick += delegate { UpdatePlayback(); };
-        timer.Interval = 100;
-        timer.Tick += delegate {
+        recordTimer.Interval = 100;
+        recordTimer.Tick += delegate {
             if (recorder != null) {
                 // A capture failure ends recording at once, without auditioning the take.
                 if (recorder.Failure != null) { StopRecording(false); return; }
@@ -252,7 +252,7 @@ internal class App : DarkWindow {
         wave.GlobalPlayback = false; wave.Playhead = -1; wave.Invalidate();
     }
     void ResetAutoSave() {
-        lastAutoMarkerRevision = -1;
+        lastAutoEditRevision = -1;
         autoPath = AutoSave.NewPath(); lastAutoSource = null; lastAutoTake = -1;
         autoClock.Restart(); autoStatus.Text = "Автосохранение: каждые 2 мин";
     }
@@ -271,9 +271,9 @@ internal class App : DarkWindow {
         int takeBytes = take == null ? 0 : take.Length;
         // Edits replace wave.Data with new arrays, so reference identity with the last saved
         // buffer means the audio is unchanged. That buffer is held weakly so it can still be
-        // collected. The save is skipped when the take size and marker revision also match.
+        // collected. The save is skipped when the take size and edit revision also match.
         if (recorder == null && lastAutoSource != null && object.ReferenceEquals(source, lastAutoSource.Target)
-            && takeBytes == lastAutoTake && markerRevision == lastAutoMarkerRevision) return;
+            && takeBytes == lastAutoTake && editRevision == lastAutoEditRevision) return;
         // While recording, the partial take is spliced into the active track's snapshot as Stop
         // would do it. Its tail layer is dropped because the audio under it changed.
         if (recorder != null && takeBytes > 0) {
@@ -285,7 +285,7 @@ internal class App : DarkWindow {
         }
         // Everything the worker uses is captured here on the UI thread, and the worker reads no
         // fields.
-        string destination = autoPath; long markerSnapshot = markerRevision;
+        string destination = autoPath; long revisionSnapshot = editRevision;
         double viewZoom = wave.Zoom, viewOffset = wave.Offset + wave.TimeOrigin;
         autoBusy = true; autoStatus.Text = "Автосохранение…";
         BackgroundWorker worker = new BackgroundWorker();
@@ -304,7 +304,7 @@ internal class App : DarkWindow {
                 if (IsDisposed || Disposing || destination != autoPath) return;
                 if (e.Error == null) {
                     lastAutoSource = new WeakReference(source);
-                    lastAutoTake = takeBytes; lastAutoMarkerRevision = markerSnapshot;
+                    lastAutoTake = takeBytes; lastAutoEditRevision = revisionSnapshot;
                     autoStatus.Text = "Автосохранено в " + DateTime.Now.ToString("HH:mm:ss");
                 } else {
                     autoStatus.Text = "Ошибка автосохранения — проверьте место на диске";
@@ -335,7 +335,7 @@ internal class App : DarkWindow {
         recordDirty = dirty; replaceStart = start; replaceEnd = end;
         replacing = end > start; recorder = r;
         ResetPlayhead(); wave.Enabled = false;
-        timer.Start(); UpdateInfo();
+        recordTimer.Start(); UpdateInfo();
     }
     void FinishRecording(byte[] added, bool audition) {
         wave.RecordedTake = null; wave.LivePeaks = null; wave.LiveBytes = 0;
@@ -370,9 +370,9 @@ internal class App : DarkWindow {
     void StopRecording(bool audition) {
         HaltPlayer();
         if (recorder != null) {
-            // recorder is cleared before disposing, so timer ticks and handlers see recording as
+            // recorder is cleared before disposing, so recordTimer ticks and handlers see recording as
             // over. The snapshot is taken after disposal so it holds all captured audio.
-            timer.Stop(); Recorder r = recorder; recorder = null; r.Dispose();
+            recordTimer.Stop(); Recorder r = recorder; recorder = null; r.Dispose();
             byte[] added = r.Snapshot();
             try {
                 FinishRecording(added, audition && r.Failure == null);
@@ -389,19 +389,19 @@ internal class App : DarkWindow {
     }
     void CancelRecording() {
         if (recorder == null) return;
-        timer.Stop(); Recorder r = recorder; recorder = null; r.Dispose();
+        recordTimer.Stop(); Recorder r = recorder; recorder = null; r.Dispose();
         // Discards the take by finishing with an empty one, which also restores the earlier dirty
         // flag.
         FinishRecording(new byte[0], false);
     }
     /// <summary>
-    /// Every flat audio edit goes through here. It bumps markerRevision so autosave notices the
+    /// Every flat audio edit goes through here. It bumps editRevision so autosave notices the
     /// change, and it records the old and new audio with the current view offset. It also links the
     /// history entry to a session step, so Undo can check whether this track's history still
     /// matches.
     /// </summary>
     void SaveUndo(byte[] audio, double start, double end, byte[] result) {
-        ++markerRevision;
+        ++editRevision;
         // wave.Offset is read here. Callers that restore the view first, such as FinishRecording,
         // therefore store the pre-edit offset in undo.
         history.Push(audio, result, start, end, wave.Offset);
@@ -437,7 +437,7 @@ internal class App : DarkWindow {
         if (history.Count == 0) return;
         UndoHistory.Entry before = history.Peek();
         byte[] restored = history.Restore(wave.Data);
-        ++markerRevision; ResetPlayhead(); wave.Data = restored; tailLayer = before.Layer;
+        ++editRevision; ResetPlayhead(); wave.Data = restored; tailLayer = before.Layer;
         activeTrack.Layer = tailLayer; wave.TailSeam = tailLayer == null ? -1 : tailLayer.Destination / 88200.0;
         wave.A = Math.Max(0, Math.Min(wave.Duration, before.Start));
         wave.B = Math.Max(0, Math.Min(wave.Duration, before.End));
@@ -447,9 +447,9 @@ internal class App : DarkWindow {
         // centred. A longer one is placed with its end at 85% of the width. Example: span 10 s,
         // right edge at 50 s, long selection: offset = 50 − 3.5 − 5 = 41.5 s.
         if (right < wave.Offset || right > wave.Offset + wave.ViewSpan) {
-            double newest = right - left <= wave.ViewSpan * 0.80
+            double center = right - left <= wave.ViewSpan * 0.80
                 ? (left + right) / 2 : right - wave.ViewSpan * 0.35;
-            wave.Offset = wave.ClampViewOffset(newest - wave.ViewSpan / 2);
+            wave.Offset = wave.ClampViewOffset(center - wave.ViewSpan / 2);
         }
         dirty = true;
         wave.Invalidate(); UpdateInfo();
@@ -492,8 +492,8 @@ internal class App : DarkWindow {
             wave.Markers.Add(Math.Round(time * 44100, MidpointRounding.AwayFromZero) / 44100);
             wave.Markers.Sort();
         }
-        // Markers change in place, so markerRevision is what tells autosave about it.
-        ++markerRevision; dirty = true; wave.Invalidate();
+        // Markers change in place, so editRevision is what tells autosave about it.
+        ++editRevision; dirty = true; wave.Invalidate();
     }
     void Delete() {
         if (recorder != null) return;
@@ -758,12 +758,12 @@ internal class App : DarkWindow {
         if (recorder != null || !Confirm()) return;
         HaltPlayer(); ResetTracks(new SessionDocument { Tracks = new TrackState[] {
             new TrackState { Name = "Дорожка 1" } } });
-        ResetPlayhead(); ++markerRevision; filename = null; projectFilename = null; dirty = false;
+        ResetPlayhead(); ++editRevision; filename = null; projectFilename = null; dirty = false;
         // A new autosave path keeps this session from overwriting the previous session's file.
         ResetAutoSave();
         Text = "AudioREC 3.7 — запись аудиокниг"; UpdateInfo();
     }
-    void Save() {
+    void ExportAudio() {
         if (recorder != null) StopRecording(false);
         HaltPlayer(); TrackState[] snapshot = SnapshotTracks();
         if (!snapshot.Any(t => t.Audio.Length > 0)) { DarkPrompt.Ask(this, "Сначала запишите или откройте аудио.", false); return; }
@@ -798,7 +798,7 @@ internal class App : DarkWindow {
     void LoadProject(string target) {
         if (!Confirm()) return;
         HaltPlayer(); SessionDocument data = SessionProject.Load(target, tailSources);
-        ResetTracks(data); ResetPlayhead(); ++markerRevision;
+        ResetTracks(data); ResetPlayhead(); ++editRevision;
         projectFilename = target; filename = Path.ChangeExtension(target, ".wav");
         dirty = false; ResetAutoSave(); Text = "AudioREC 3.7 — " + Path.GetFileName(target); UpdateInfo();
     }
@@ -813,7 +813,7 @@ internal class App : DarkWindow {
         if (!Confirm()) return;
         HaltPlayer(); byte[] imported = AudioImport.ChooseAndLoad(this, target); if (imported == null) return;
         ResetTracks(new SessionDocument { Tracks = new TrackState[] { new TrackState { Name = "Дорожка 1", Audio = imported } } });
-        ResetPlayhead(); ++markerRevision;
+        ResetPlayhead(); ++editRevision;
         filename = Path.Combine(Path.GetDirectoryName(target), Path.GetFileNameWithoutExtension(target) + " — монтаж.wav");
         // Imported audio is not yet in a project, so it counts as unsaved.
         dirty = true; projectFilename = null; history.Clear(); tailLayer = null;
@@ -969,7 +969,7 @@ internal class App : DarkWindow {
             return true;
         }
         if (key == (Keys.E | Keys.Shift | Keys.Control)) {
-            try { Save(); } catch (Exception error) { DarkPrompt.Ask(this, error.Message, false); }
+            try { ExportAudio(); } catch (Exception error) { DarkPrompt.Ask(this, error.Message, false); }
             return true;
         }
         if (key == (Keys.S | Keys.Control)) {
@@ -1255,8 +1255,8 @@ internal class App : DarkWindow {
     }
 
     void SessionChanged() {
-        // markerRevision also counts session changes, so autosave notices them.
-        ++markerRevision; dirty = true; SynchronizeTimeline(); LayoutTracks(); UpdateInfo();
+        // editRevision also counts session changes, so autosave notices them.
+        ++editRevision; dirty = true; SynchronizeTimeline(); LayoutTracks(); UpdateInfo();
     }
 
     void AddTrack() {
