@@ -7,7 +7,7 @@ using System;
 /// </summary>
 static class AudioEdits
 {
-    const int RampSamples = 220;
+    public const int RampSamples = 220;
 
     static short Sample(byte[] data, int at) { return BitConverter.ToInt16(data, at); }
 

@@ -281,7 +281,7 @@ class UndoHistory : IDisposable
   {
     int selectionStart = ByteAt(Math.Min(start, end), before.Length);
     int selectionEnd = ByteAt(Math.Max(start, end), before.Length);
-    int patchStart = Math.Max(0, selectionStart - 44 * 10), patchEnd = Math.Min(before.Length, selectionEnd + 44 * 10);
+    int patchStart = Math.Max(0, selectionStart - AudioEdits.RampSamples * 2), patchEnd = Math.Min(before.Length, selectionEnd + AudioEdits.RampSamples * 2);
     int oldPatch = patchEnd - patchStart;
     // Example: before is 10000 bytes, after is 9000, and the span is 2000..5000. The new patch is
     // 3000 + 9000 − 10000 = 2000 bytes.
@@ -475,10 +475,10 @@ static class ProjectFile
         writer.Write(a); writer.Write(b); writer.Write(zoom); writer.Write(offset);
         if(markers.Length>0) { writer.Write(markers.Length); foreach(double marker in markers) writer.Write(marker); }
         writer.Write(audio);
-        if (layer != null) using (var source_file = File.OpenRead(layer.File))
+        if (layer != null) using (var sourceFile = File.OpenRead(layer.File))
         {
-          if (source_file.Length != source) throw new InvalidDataException("Исходник слоя повреждён.");
-          Copy(source_file, file, source);
+          if (sourceFile.Length != source) throw new InvalidDataException("Исходник слоя повреждён.");
+          Copy(sourceFile, file, source);
         }
         writer.Flush(); long hashed = file.Position;
         // Hash rereads from the start, which is why the file is opened ReadWrite. The position is

@@ -34,8 +34,7 @@ internal class PauseDialog : DarkWindow
         // input.
         foreach (string value in new[] { "0,25", "0,5", "1", "2", "5" })
         {
-            string local = value;
-            presets.Controls.Add(Make(value + " с", () => { duration.Text = local; duration.Focus(); duration.SelectAll(); }));
+            presets.Controls.Add(Make(value + " с", () => { duration.Text = value; duration.Focus(); duration.SelectAll(); }));
         }
         layout.Controls.Add(presets, 0, 2);
         validation.Dock = DockStyle.Fill; validation.ForeColor = Color.Silver;
