@@ -595,7 +595,7 @@ static class SelectionRoomEffect {
             double processed = processor.Run(input);
             double amount = fade == 0 ? 0 :
                 Math.Min(1, Math.Min(i / (double)fade, (frames - 1 - i) / (double)fade));
-            short output = checked((short)Math.Round(Math.Max(-32768, Math.Min(32767,
+            short output = checked((short)Math.Round(Math.Max(short.MinValue, Math.Min(short.MaxValue,
                 input + (processed - input) * amount))));
             result[index] = (byte)output;
             result[checked(index + 1)] = (byte)(output >> 8);
@@ -629,7 +629,7 @@ static class TrackMixer {
         long firstFrame = checked((long)Math.Round(start * 44100));
         long lastFrame = checked((long)Math.Ceiling(Math.Round(end * 44100, 6)));
         // The output must fit in one byte array.
-        if (checked((lastFrame - firstFrame) * 2) > 2147482623L)
+        if (checked((lastFrame - firstFrame) * 2) > int.MaxValue - 1024)
             throw new IOException("Сведение слишком длинное для одного файла. Сохраните главу частями.");
         if (tracks.Length == 1 && tracks[0].Plain && firstFrame == 0 &&
             lastFrame == tracks[0].Audio.Length / 2) return tracks[0].Audio;
@@ -666,7 +666,7 @@ static class TrackMixer {
                 sum += processed * gains[i];
             }
             if (frame >= firstFrame) {
-                short sample = checked((short)Math.Round(Math.Max(-32768, Math.Min(32767, Limit(sum)))));
+                short sample = checked((short)Math.Round(Math.Max(short.MinValue, Math.Min(short.MaxValue, Limit(sum)))));
                 int index = checked((int)(frame - firstFrame) * 2);
                 output[index] = (byte)sample;
                 output[checked(index + 1)] = (byte)(sample >> 8);

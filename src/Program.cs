@@ -614,7 +614,7 @@ internal class App : DarkWindow {
         int at = checked(cursorSample * 2), length = checked(pauseSamples * 2);
         // The new total is summed as a long, so the size limit is tested before any int overflow.
         long totalLong = (long)wave.Data.Length + length;
-        if (totalLong > 2147482623L) throw new Exception("Для добавления паузы недостаточно места в одной главе. Сохраните её отдельными частями.");
+        if (totalLong > int.MaxValue - 1024) throw new Exception("Для добавления паузы недостаточно места в одной главе. Сохраните её отдельными частями.");
         byte[] result = new byte[(int)totalLong];
         Buffer.BlockCopy(wave.Data, 0, result, 0, at);
         Buffer.BlockCopy(wave.Data, at, result, checked(at + length), wave.Data.Length - at);
