@@ -11,7 +11,7 @@ internal class RetakeDialog : DarkWindow
     Recorder recorder; Playback player;
     readonly Label status = new Label(), details = new Label();
     readonly CheckBox lead = new CheckBox();
-    readonly Button record, old, newTake, apply;
+    readonly Button record, original, newTake, apply;
     byte[] take = new byte[0];
     /// <summary>
     /// Only phase 0 allows playback, applying the take and editing the lead option.
@@ -51,8 +51,8 @@ internal class RetakeDialog : DarkWindow
         record = Make("● Записать дубль", RecordClick);
         record.BackColor = Color.FromArgb(180, 48, 73);
         buttons.Controls.Add(record);
-        old = Make("▶ Исходный фрагмент", PlayOriginal);
-        buttons.Controls.Add(old);
+        original = Make("▶ Исходный фрагмент", PlayOriginal);
+        buttons.Controls.Add(original);
         newTake = Make("▶ Новый дубль со стыками", PlayNew);
         buttons.Controls.Add(newTake);
         buttons.Controls.Add(Make("■ Стоп", StopAll));
@@ -83,7 +83,7 @@ internal class RetakeDialog : DarkWindow
     {
         bool idle = phase == 0;
         record.Text = phase != 0 ? "■ Остановить" : take.Length > 0 ? "● Перезаписать ещё раз" : "● Записать дубль";
-        old.Enabled = idle;
+        original.Enabled = idle;
         newTake.Enabled = idle && take.Length > 0;
         apply.Enabled = idle && take.Length > 0;
         lead.Enabled = idle;
