@@ -77,8 +77,8 @@ internal class App : DarkWindow {
         trackScroll.Scroll += delegate(object sender, ScrollEventArgs e) {
             // Uses the same reachable range as UpdateScroll. Example: LargeChange 250000 gives
             // 750001 positions.
-            int maxRow = Math.Max(1, trackScroll.Maximum - trackScroll.LargeChange + 1);
-            wave.Offset = wave.ClampViewOffset(wave.MinViewOffset + (double)e.NewValue / maxRow * (wave.MaxViewOffset - wave.MinViewOffset));
+            int maximumValue = Math.Max(1, trackScroll.Maximum - trackScroll.LargeChange + 1);
+            wave.Offset = wave.ClampViewOffset(wave.MinViewOffset + (double)e.NewValue / maximumValue * (wave.MaxViewOffset - wave.MinViewOffset));
             wave.Invalidate();
             SynchronizeTimeline();
         };
