@@ -370,8 +370,8 @@ internal class App : DarkWindow {
     void StopRecording(bool audition) {
         HaltPlayer();
         if (recorder != null) {
-            // recorder is cleared before disposing, so recordTimer ticks and handlers see recording as
-            // over. The snapshot is taken after disposal so it holds all captured audio.
+            // recorder is cleared before disposing, so recordTimer ticks and handlers see recording
+            // as over. The snapshot is taken after disposal so it holds all captured audio.
             recordTimer.Stop(); Recorder r = recorder; recorder = null; r.Dispose();
             byte[] added = r.Snapshot();
             try {
